@@ -201,7 +201,7 @@ namespace CellViewerUI
                 {
                     MemoryStream newstream = new MemoryStream(Decompress(File.ReadAllBytes(filename)));
                     ReadInStreamLines(newstream);
-                }catch (IOException e)
+                }catch (Exception e) when (e is IOException || e is InvalidDataException)
                 {
                     MessageBox.Show("Error decompressing .pXt file: " + e.Message, "TelriVio CellViewerUI", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     failed = true;
