@@ -184,7 +184,7 @@ namespace CellViewerUI
         public void AppClose()
         {
             if (tempcellcreated)
-                File.Delete(tempdirectory + "tempcell.telriVio");
+                File.Delete(tempdirectory + "single-cell-out.telriVio");
             tempcellcreated = false;
         }
 
@@ -306,6 +306,7 @@ namespace CellViewerUI
                     writer.WriteLine(line);
                 }
                 writer.Close();
+                tempcellcreated = true;
             }
             catch (IOException e)
             {
