@@ -90,6 +90,8 @@ namespace CellViewerUI
                 }else
                 {
                     MessageBox.Show("No cells found. Please select another file.", "TelriVio Cell Viewer", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    comboBoxInit = false;
+                    Combo1.Items.Clear();
                     Mouse.OverrideCursor = Cursors.Arrow;
                     return;
                 }
@@ -347,7 +349,14 @@ namespace CellViewerUI
             // Alpha is not passed. White gives "-bgcolour 255,255,255", followed by the file,
             // output path and texture arguments.
             cell.StartInfo.Arguments = "-bgcolour " + BgColor.R + "," + BgColor.G + "," + BgColor.B + arguments + pathoutarg + texturepath;
-            cell.Start();
+            try
+            {
+                cell.Start();
+            }catch (System.ComponentModel.Win32Exception e)
+            {
+                MessageBox.Show("Error launching cell viewer: " + e.Message, "TelriVio CellViewerUI", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                return false;
+            }
             return true;
         }
 
