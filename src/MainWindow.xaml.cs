@@ -53,8 +53,7 @@ namespace CellViewerUI
             // Open color picker and get chosen color
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                System.Drawing.Color c = new System.Drawing.Color();
-                c = dialog.Color;
+                System.Drawing.Color c = dialog.Color;
                 // Converts the Windows Forms colour to a WPF colour channel by channel. On cancel,
                 // both the fill and BgColor are left unchanged.
                 b.Color = System.Windows.Media.Color.FromArgb(c.A, c.R, c.G, c.B);
