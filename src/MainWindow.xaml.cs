@@ -295,7 +295,6 @@ namespace CellViewerUI
 
         public Boolean WriteSingleCell(int index)
         {
-            String tempdirectory = Path.GetTempPath();
             try
             {
                 // A fixed file name, overwritten on every selection. LaunchViewer passes this same
