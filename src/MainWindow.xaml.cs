@@ -335,21 +335,21 @@ namespace CellViewerUI
         public Boolean LaunchViewer()
         {
             String filename = "\"" + tempdirectory + "\\single-cell-out.telriVio\"";
-            string arguments = " -filefullpath " + filename;
+            string filefullpatharg = " -filefullpath " + filename;
             string pathoutarg = " -pathout \"" + pxDocsDirectory + "\"";
-            string texturepath = " -texturepath Random.png";
+            string texturepatharg = " -texturepath Random.png";
 
 
             //Launch the viewer
-            System.Diagnostics.Process cell = new System.Diagnostics.Process();
+            System.Diagnostics.Process viewer = new System.Diagnostics.Process();
             // A relative path, resolved against the process's current directory.
-            cell.StartInfo.FileName = "CellViewer\\CellViewer.exe";
+            viewer.StartInfo.FileName = "CellViewer\\CellViewer.exe";
             // Alpha is not passed. White gives "-bgcolour 255,255,255", followed by the file,
             // output path and texture arguments.
-            cell.StartInfo.Arguments = "-bgcolour " + BgColor.R + "," + BgColor.G + "," + BgColor.B + arguments + pathoutarg + texturepath;
+            viewer.StartInfo.Arguments = "-bgcolour " + BgColor.R + "," + BgColor.G + "," + BgColor.B + filefullpatharg + pathoutarg + texturepatharg;
             try
             {
-                cell.Start();
+                viewer.Start();
             }catch (System.ComponentModel.Win32Exception e)
             {
                 MessageBox.Show("Error launching cell viewer: " + e.Message, "TelriVio CellViewerUI", MessageBoxButton.OK, MessageBoxImage.Exclamation);
