@@ -83,19 +83,17 @@ namespace CellViewerUI
                 string filename = dialog.FileName;
 
                 if(!mainApp.OpenCellFile(filename)) { Mouse.OverrideCursor = Cursors.Arrow; return; }
+                comboBoxInit = false;
+                Combo1.Items.Clear();
                 if (mainApp.GetCellCount() > 0)
                 {
                     MessageBox.Show("Cells found: " + mainApp.GetCellCount(), "TelriVio Cell Viewer", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 }else
                 {
                     MessageBox.Show("No cells found. Please select another file.", "TelriVio Cell Viewer", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-                    comboBoxInit = false;
-                    Combo1.Items.Clear();
                     Mouse.OverrideCursor = Cursors.Arrow;
                     return;
                 }
-                comboBoxInit = false;
-                Combo1.Items.Clear();
                 // Items are labelled from 1 while indices stay zero-based.
                 for(int i = 1; i <= mainApp.GetCellCount();i++)
                 {
